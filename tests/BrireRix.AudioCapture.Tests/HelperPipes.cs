@@ -23,7 +23,8 @@ internal sealed class HelperPipes : IDisposable
     {
         var helperInput = new AnonymousPipeClientStream(PipeDirection.In, _input.ClientSafePipeHandle);
         var helperOutput = new AnonymousPipeClientStream(PipeDirection.Out, _output.ClientSafePipeHandle);
-        _loop = Task.Run(() =>
+        // Threads of their own, so the loop reads as soon as the test writes.
+        _loop = Task.Factory.StartNew(() =>
         {
             // Disposed in the order Main disposes them: the service first, then the streams.
             using (helperInput)
@@ -32,8 +33,8 @@ internal sealed class HelperPipes : IDisposable
             {
                 Program.Run(service, helperInput, helperOutput);
             }
-        });
-        _reader = Task.Run(ReadFrames);
+        }, TaskCreationOptions.LongRunning);
+        _reader = Task.Factory.StartNew(ReadFrames, TaskCreationOptions.LongRunning);
     }
 
     public void Send(byte[] bytes)
