@@ -32,8 +32,8 @@ internal static class Program
     }
 
     /// <summary>
-    /// Answers the requests read from input until it ends. Frames that are not
-    /// control frames are ignored, and a damaged header drops what was buffered, as TryDecode says.
+    /// Answers the requests read from input until it ends. Frames that are not control frames are
+    /// ignored, and a damaged header drops what was buffered, as TryDecode says.
     /// </summary>
     public static void Run(AudioCaptureService service, Stream input, Stream output)
     {
